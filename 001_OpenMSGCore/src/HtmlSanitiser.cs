@@ -28,7 +28,7 @@ public static class HtmlSanitiser
         @"cid:(?<cid>[^""'> ]+)",
         RegexOptions.Compiled);
 
-    public static string SanitiseHtml(string content, Dictionary<string, string> cidToFileMap, bool disableExternalResources, bool allowScript = false)
+    public static string SanitiseHtml(string content, Dictionary<string, string> cidToFileMap, bool blockThirdPartyAssets, bool allowJavaScript = false)
     {
         var c = content;
         c = CidRegex.Replace(c, match =>
@@ -50,14 +50,14 @@ public static class HtmlSanitiser
         // Remove the refresh meta tag
         c = Regex.Replace(c, @"<meta\s+[^>]*http-equiv\s*=\s*['""]?refresh['""]?[^>]*>", "", RegexOptions.IgnoreCase);
 
-        if (!allowScript)
+        if (!allowJavaScript)
         {
             c = EventHandlerRegex.Replace(c, "");
             c = EncodedEventHandlerRegex.Replace(c, "");
             c = JavascriptHrefRegex.Replace(c, "$1=\"#\"");
         }
 
-        if (disableExternalResources)
+        if (blockThirdPartyAssets)
         {
             string csp = "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; img-src data: https://msg-assets.local; style-src 'unsafe-inline';\">";
             var headRegex = new Regex(@"<head(\s[^>]*)?>", RegexOptions.IgnoreCase);

@@ -337,6 +337,12 @@ public static class ExtractionEngine
             }
         }
 
+        // An attachment held back by a size limit leaves the run a partial success.
+        if (manifest.Attachments.Any(a => a.BlockReason is "too_large" or "total_size_exceeded"))
+        {
+            manifest.Status = "partial_success";
+        }
+
         return cidToFileMap;
     }
 
