@@ -1,0 +1,92 @@
+using System.Globalization;
+
+namespace OpenMSG.Core;
+
+/// <summary>
+/// The outcome of an evaluation check. <see cref="ExpiresOn"/> is null when the evaluation's
+/// start could not be established.
+/// </summary>
+public readonly record struct EvaluationStatus(bool IsExpired, DateTimeOffset? ExpiresOn, TimeSpan Remaining);
+
+/// <summary>
+/// The 14-day evaluation period. It starts on first run and its start is recorded in every marker
+/// file, so removing one marker does not restart it; later runs take the earliest start found.
+/// The check never falls open: a marker that can't be read, or no marker that can be written,
+/// counts as expired.
+/// </summary>
+public sealed class EvaluationEnforcer
+{
+    public const int EvaluationDays = 14;
+
+    private readonly IReadOnlyList<string> _markerPaths;
+
+    public EvaluationEnforcer(IReadOnlyList<string> markerPaths)
+    {
+        _markerPaths = markerPaths;
+    }
+
+    /// <summary>
+    /// The marker files of this user, in more than one folder.
+    /// </summary>
+    public static IReadOnlyList<string> DefaultMarkerPaths() =>
+    [
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpenMSG", "evaluation.dat"),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OpenMSG", "evaluation.dat"),
+    ];
+
+    public EvaluationStatus Evaluate(DateTimeOffset now)
+    {
+        var expiredWithoutDate = new EvaluationStatus(true, null, TimeSpan.Zero);
+
+        // A start later than now never counts, so the first run starts the period now.
+        DateTimeOffset start = now;
+        foreach (string path in _markerPaths)
+        {
+            if (!File.Exists(path))
+            {
+                continue;
+            }
+
+            try
+            {
+                start = Min(start, DateTimeOffset.ParseExact(File.ReadAllText(path).Trim(), "o", CultureInfo.InvariantCulture));
+            }
+            catch (Exception)
+            {
+                return expiredWithoutDate;
+            }
+        }
+
+        string recorded = start.ToString("o", CultureInfo.InvariantCulture);
+        int held = 0;
+        foreach (string path in _markerPaths)
+        {
+            try
+            {
+                if (!File.Exists(path) || File.ReadAllText(path).Trim() != recorded)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+                    File.WriteAllText(path, recorded);
+                }
+
+                held++;
+            }
+            catch (Exception)
+            {
+                // Another marker may still hold the start.
+            }
+        }
+
+        if (held == 0)
+        {
+            return expiredWithoutDate;
+        }
+
+        DateTimeOffset expiresOn = start.AddDays(EvaluationDays);
+        return now >= expiresOn
+            ? new EvaluationStatus(true, expiresOn, TimeSpan.Zero)
+            : new EvaluationStatus(false, expiresOn, expiresOn - now);
+    }
+
+    private static DateTimeOffset Min(DateTimeOffset a, DateTimeOffset b) => a <= b ? a : b;
+}
