@@ -102,7 +102,7 @@ namespace OpenMSG
 
             // Apply admin config + user prefs
             if (_config.HideAboutMenu)         InfoButton.Visibility = Visibility.Collapsed;
-            if (_config.HideLicensingPrompt)   CommercialLicenseBanner.Visibility = Visibility.Collapsed;
+            if (_config.HideLicensingPrompt || IsLicenseBannerDismissed()) CommercialLicenseBanner.Visibility = Visibility.Collapsed;
             if (_config.HideThemeToggle)       ThemeToggleButton.Visibility = Visibility.Collapsed;
             if (_config.HideThirdPartyCredits) ThirdPartyCreditsMenuItem.Visibility = Visibility.Collapsed;
 
@@ -267,6 +267,8 @@ namespace OpenMSG
                 ProcessAsUtil();
                 LoadMsgButton.Click += LoadMsgButton_Click;
             }
+
+            await TrackUsageAndPromptForRatingAsync(IncrementUsageCount());
         }
 
         /// <summary>
@@ -479,6 +481,9 @@ namespace OpenMSG
 
             if (cancelledMessage != null)
             {
+                Universe.Children.Remove(UtilProcessWindow);
+                if (!Universe.Children.Contains(AppLoader))
+                    Universe.Children.Add(AppLoader);
                 await ProcessOpenAs(
                     cancelledMessage.Path
                 );
@@ -519,7 +524,7 @@ namespace OpenMSG
 
             // Cloud-only placeholders (OneDrive online-only, etc.) must be downloaded
             // before they can be parsed.
-            const FileAttributes recallAttributes = (FileAttributes)0x00440000; // FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS | FILE_ATTRIBUTE_RECALL_ON_OPEN
+            const System.IO.FileAttributes recallAttributes = (System.IO.FileAttributes)0x00440000; // FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS | FILE_ATTRIBUTE_RECALL_ON_OPEN
             // Either recall attribute marks a placeholder whose data is not on disk yet; reading
             // it would start a download or fail.
             if ((info.Attributes & recallAttributes) != 0)
@@ -1047,6 +1052,30 @@ namespace OpenMSG
             catch (Exception ex)
             {
                 await ShowErrorDialog("Error saving file", $"An error occurred while saving the file: {ex.Message}");
+            }
+        }
+
+        private async void SaveAllAttachments_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                _telemetry.TrackEvent("save_all_attachments_initiated", new Dictionary<string, object> { { "count", _currentAttachmentPaths.Count } });
+                var folderPicker = new FolderPicker { SuggestedStartLocation = PickerLocationId.Downloads };
+                folderPicker.FileTypeFilter.Add("*");
+                InitializeWithWindow.Initialize(folderPicker, WindowNative.GetWindowHandle(this));
+                StorageFolder folder = await folderPicker.PickSingleFolderAsync();
+                if (folder == null) return;
+
+                // An existing file of the same name is kept; the copy gets a numbered name.
+                foreach (var path in _currentAttachmentPaths)
+                {
+                    var file = await StorageFile.GetFileFromPathAsync(path);
+                    await file.CopyAsync(folder, file.Name, NameCollisionOption.GenerateUniqueName);
+                }
+            }
+            catch (Exception ex)
+            {
+                await ShowErrorDialog("Error saving files", $"An error occurred while saving the attachments: {ex.Message}");
             }
         }
 
@@ -1743,10 +1772,15 @@ namespace OpenMSG
             // Marking the request handled stops WebView2 from opening its own popup window; http
             // and https targets go to the system browser, and every other scheme is dropped.
             args.Handled = true;
-            // Unlike NavigationStarting, this path does not check DisableExternalLinks or write an
-            // audit entry.
+            // As with NavigationStarting, DisableExternalLinks blocks the link and audits it.
             if (args.Uri.StartsWith("http", StringComparison.OrdinalIgnoreCase))
             {
+                if (_config.DisableExternalLinks)
+                {
+                    var truncated = args.Uri.Length > 200 ? args.Uri[..200] + "..." : args.Uri;
+                    _audit.Log(3002, $"External link blocked by policy. URI: {truncated}. User: {Environment.UserName}.");
+                    return;
+                }
                 _ = Windows.System.Launcher.LaunchUriAsync(new Uri(args.Uri));
             }
         }
@@ -1802,11 +1836,12 @@ namespace OpenMSG
                             if (!Universe.Children.Contains(AppLoader))
                                 Universe.Children.Add(AppLoader);
 
-                            // The email view is collapsed here and is not made visible again in
-                            // this window.
+                            // The email view is hidden while the dropped file is parsed, then
+                            // shown again.
                             EmailViewBox.Visibility = Visibility.Collapsed;
 
                             await ProcessOpenAs(file.Path);
+                            EmailViewBox.Visibility = Visibility.Visible;
                         }
                         else
                         {
