@@ -43,11 +43,9 @@ internal sealed class PostHogTelemetryService : ITelemetryService
             }
 
             var version = MainWindow.version;
-            var eventProperties = new Dictionary<string, object?>(properties.Select(p => KeyValuePair.Create(p.Key, (object?)p.Value)))
-            {
-                ["app_version"] = $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}",
-                ["domain"] = _domain.Value,
-            };
+            var eventProperties = properties.ToDictionary(p => p.Key, p => (object?)p.Value);
+            eventProperties["app_version"] = $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
+            eventProperties["domain"] = _domain.Value;
             var payload = new Dictionary<string, object?>
             {
                 ["api_key"] = projectKey,
