@@ -420,6 +420,14 @@ namespace OpenMSG
             Universe.Children.Remove(AppLoader);
         }
 
+        // Ensure the standard loader grid is visible and utility grid is hidden
+        private void ShowEmailView()
+        {
+            Universe.Children.Remove(UtilProcessWindow);
+            if (!Universe.Children.Contains(AppLoader))
+                Universe.Children.Add(AppLoader);
+        }
+
         private void ClearTempPath()
         {
             if (tempPath != null)
@@ -481,9 +489,7 @@ namespace OpenMSG
 
             if (cancelledMessage != null)
             {
-                Universe.Children.Remove(UtilProcessWindow);
-                if (!Universe.Children.Contains(AppLoader))
-                    Universe.Children.Add(AppLoader);
+                ShowEmailView();
                 await ProcessOpenAs(
                     cancelledMessage.Path
                 );
@@ -1831,10 +1837,7 @@ namespace OpenMSG
                     {
                         if (file.FileType.Equals(".msg", StringComparison.OrdinalIgnoreCase))
                         {
-                            // Ensure the standard loader grid is visible and utility grid is hidden
-                            Universe.Children.Remove(UtilProcessWindow);
-                            if (!Universe.Children.Contains(AppLoader))
-                                Universe.Children.Add(AppLoader);
+                            ShowEmailView();
 
                             // The email view is hidden while the dropped file is parsed, then
                             // shown again.
