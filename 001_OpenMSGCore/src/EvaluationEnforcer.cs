@@ -40,6 +40,7 @@ public sealed class EvaluationEnforcer
 
         // A start later than now never counts, so the first run starts the period now.
         DateTimeOffset start = now;
+        var found = new Dictionary<string, string>();
         foreach (string path in _markerPaths)
         {
             if (!File.Exists(path))
@@ -49,7 +50,8 @@ public sealed class EvaluationEnforcer
 
             try
             {
-                start = Min(start, DateTimeOffset.ParseExact(File.ReadAllText(path).Trim(), "o", CultureInfo.InvariantCulture));
+                found[path] = File.ReadAllText(path).Trim();
+                start = Min(start, DateTimeOffset.ParseExact(found[path], "o", CultureInfo.InvariantCulture));
             }
             catch (Exception)
             {
@@ -63,7 +65,7 @@ public sealed class EvaluationEnforcer
         {
             try
             {
-                if (!File.Exists(path) || File.ReadAllText(path).Trim() != recorded)
+                if (found.GetValueOrDefault(path) != recorded)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
                     File.WriteAllText(path, recorded);
