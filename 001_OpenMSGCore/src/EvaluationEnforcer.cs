@@ -11,8 +11,8 @@ public readonly record struct EvaluationStatus(bool IsExpired, DateTimeOffset? E
 /// <summary>
 /// The 14-day evaluation period. It starts on first run and its start is recorded in every marker
 /// file, so removing one marker does not restart it; later runs take the earliest start found.
-/// The check never falls open: a marker that can't be read, or no marker that can be written,
-/// counts as expired.
+/// The check never falls open: a marker that can't be read, no marker that can be written, or a
+/// recorded start more than a day later than now (the clock was set back) counts as expired.
 /// </summary>
 public sealed class EvaluationEnforcer
 {
@@ -38,8 +38,9 @@ public sealed class EvaluationEnforcer
     {
         var expiredWithoutDate = new EvaluationStatus(true, null, TimeSpan.Zero);
 
-        // A start later than now never counts, so the first run starts the period now.
-        DateTimeOffset start = now;
+        // The earliest recorded start is the start; only the first run, with no marker yet, starts
+        // the period now. A start more than a day later than now means the clock was set back.
+        DateTimeOffset? earliest = null;
         var found = new Dictionary<string, string>();
         foreach (string path in _markerPaths)
         {
@@ -51,12 +52,19 @@ public sealed class EvaluationEnforcer
             try
             {
                 found[path] = File.ReadAllText(path).Trim();
-                start = Min(start, DateTimeOffset.ParseExact(found[path], "o", CultureInfo.InvariantCulture));
+                DateTimeOffset recordedStart = DateTimeOffset.ParseExact(found[path], "o", CultureInfo.InvariantCulture);
+                earliest = earliest is { } e ? Min(e, recordedStart) : recordedStart;
             }
             catch (Exception)
             {
                 return expiredWithoutDate;
             }
+        }
+
+        DateTimeOffset start = earliest ?? now;
+        if (start > now.AddDays(1))
+        {
+            return expiredWithoutDate;
         }
 
         string recorded = start.ToString("o", CultureInfo.InvariantCulture);

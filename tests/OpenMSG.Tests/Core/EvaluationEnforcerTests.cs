@@ -56,12 +56,15 @@ public sealed class EvaluationEnforcerTests : IDisposable
     }
 
     [Fact]
-    public void FutureMarkerDoesNotExtendTheEvaluation()
+    public void ClockSetBackBeforeTheRecordedStartCountsAsExpiredWithoutDate()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Markers[0])!);
-        File.WriteAllText(Markers[0], Day0.AddYears(1).ToString("o", CultureInfo.InvariantCulture));
+        EvaluateOn(Day0);
 
-        Assert.Equal(Day0.AddDays(14), EvaluateOn(Day0).ExpiresOn);
+        var status = EvaluateOn(Day0.AddDays(-10));
+
+        Assert.True(status.IsExpired);
+        Assert.Null(status.ExpiresOn);
+        Assert.All(Markers, path => Assert.Equal(Day0, DateTimeOffset.Parse(File.ReadAllText(path), CultureInfo.InvariantCulture)));
     }
 
     [Fact]
