@@ -1507,6 +1507,7 @@ namespace OpenMSG
             try
             {
                 var storeContext = StoreContext.GetDefault();
+                InitializeWithWindow.Initialize(storeContext, WindowNative.GetWindowHandle(this));
                 var result = await storeContext.RequestRateAndReviewAppAsync();
 
                 // When the in-app rating dialog succeeds or the user cancels it, the store page is
