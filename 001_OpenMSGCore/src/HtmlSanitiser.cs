@@ -7,6 +7,10 @@ namespace OpenMSG.Core;
 
 public static class HtmlSanitiser
 {
+    // Only the app's own asset host and inline data may load when third-party content is blocked.
+    internal const string BlockThirdPartyCsp =
+        "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; img-src data: https://msg-assets.local; style-src 'unsafe-inline';\">";
+
     private static readonly Regex EventHandlerRegex = new Regex(
         @"\s+on[a-z][a-z0-9]*\s*=\s*(?:""[^""]*""|'[^']*'|[^\s>""'\`=]+)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
@@ -59,7 +63,7 @@ public static class HtmlSanitiser
 
         if (blockThirdPartyAssets)
         {
-            string csp = "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; img-src data: https://msg-assets.local; style-src 'unsafe-inline';\">";
+            string csp = BlockThirdPartyCsp;
             var headRegex = new Regex(@"<head(\s[^>]*)?>", RegexOptions.IgnoreCase);
             var htmlRegex = new Regex(@"<html(\s[^>]*)?>", RegexOptions.IgnoreCase);
 

@@ -13,10 +13,6 @@ namespace OpenMSG.Core;
 /// </summary>
 public sealed class EmailPrintDocumentBuilder
 {
-    // Only the app's own asset host and inline data may load when third-party content is blocked.
-    private const string BlockThirdPartyCsp =
-        "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; img-src data: https://msg-assets.local; style-src 'unsafe-inline';\">";
-
     // An <img> whose source is a remote http(s) address; it would print as a broken image.
     private static readonly Regex RemoteImageRegex = new(
         @"<img\b[^>]*?\bsrc\s*=\s*[""']?\s*https?://(?!msg-assets\.local)[^>]*>",
@@ -34,7 +30,7 @@ public sealed class EmailPrintDocumentBuilder
         html.Append("<!DOCTYPE html>\n<html>\n<head>\n<meta charset=\"utf-8\">\n");
         if (inlineExternalImages)
         {
-            html.Append(BlockThirdPartyCsp).Append('\n');
+            html.Append(HtmlSanitiser.BlockThirdPartyCsp).Append('\n');
         }
 
         html.Append("<title>").Append(Encode(email.Subject)).Append("</title>\n")
