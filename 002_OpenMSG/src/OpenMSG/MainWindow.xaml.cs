@@ -42,6 +42,7 @@ namespace OpenMSG
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern uint GetDpiForWindow(IntPtr hwnd);
         public static PackageVersion version = Package.Current.Id.Version;
+        internal static string VersionText => $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
         // Telemetry instance for the application
         private readonly ITelemetryService _telemetry;
         private readonly IErrorReporter _errorReporter;

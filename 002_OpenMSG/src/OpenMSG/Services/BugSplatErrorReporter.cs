@@ -36,11 +36,7 @@ internal sealed class BugSplatErrorReporter : IErrorReporter
                 breadcrumbs = string.Join(Environment.NewLine, _breadcrumbs);
             }
 
-            var version = MainWindow.version;
-            var client = new BugSplat(
-                ServiceSettings.Get("BugSplatDatabase"),
-                "OpenMSG",
-                $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}");
+            var client = new BugSplat(ServiceSettings.Get("BugSplatDatabase"), "OpenMSG", MainWindow.VersionText);
             await client.Post(exception, new ExceptionPostOptions
             {
                 Description = description,

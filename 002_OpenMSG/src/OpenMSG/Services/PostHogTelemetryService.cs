@@ -42,9 +42,8 @@ internal sealed class PostHogTelemetryService : ITelemetryService
                 return;
             }
 
-            var version = MainWindow.version;
             var eventProperties = properties.ToDictionary(p => p.Key, p => (object?)p.Value);
-            eventProperties["app_version"] = $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
+            eventProperties["app_version"] = MainWindow.VersionText;
             eventProperties["domain"] = _domain.Value;
             var payload = new Dictionary<string, object?>
             {
