@@ -17,7 +17,6 @@ internal static class NativeMethods
     public const nint PROC_THREAD_ATTRIBUTE_HANDLE_LIST = 0x00020002;
     public const nint PROC_THREAD_ATTRIBUTE_SECURITY_CAPABILITIES = 0x00020009;
     public const uint WAIT_OBJECT_0 = 0x00000000;
-    public const uint WAIT_TIMEOUT = 0x00000102;
 
     // HRESULT_FROM_WIN32(ERROR_ALREADY_EXISTS), returned when the AppContainer profile exists.
     public const int E_ALREADY_EXISTS = unchecked((int)0x800700B7);
