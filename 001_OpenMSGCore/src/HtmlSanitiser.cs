@@ -20,8 +20,12 @@ public static class HtmlSanitiser
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     private static readonly Regex JavascriptHrefRegex = new Regex(
-        @"(href|src)\s*=\s*(?:""javascript:[^""]*""|'javascript:[^']*')",
+        @"(href|src)\s*=\s*(?:""javascript:[^""]*""|'javascript:[^']*'|javascript:[^\s>]*)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
+
+    private static readonly Regex ScriptElementRegex = new Regex(
+        @"<script\b[^>]*>.*?</script\s*>",
+        RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
     // Regex to find src attributes and css urls that load external resources
     private static readonly Regex ExternalResourceRegex = new Regex(
@@ -56,6 +60,7 @@ public static class HtmlSanitiser
 
         if (!allowJavaScript)
         {
+            c = ScriptElementRegex.Replace(c, "");
             c = EventHandlerRegex.Replace(c, "");
             c = EncodedEventHandlerRegex.Replace(c, "");
             c = JavascriptHrefRegex.Replace(c, "$1=\"#\"");

@@ -9,10 +9,10 @@ public sealed class HtmlSanitiserTests
     [Fact]
     public void RemovesScriptUnlessAllowed()
     {
-        const string html = "<p onmouseover=\"x()\" on&#x63;lick='y()'>a</p><a href=\"javascript:z()\">b</a><img src='javascript:w()'>";
+        const string html = "<p onmouseover=\"x()\" on&#x63;lick='y()'>a</p><a href=\"javascript:z()\">b</a><img src='javascript:w()'><script>s()</script><a href=javascript:v()>c</a>";
 
         string clean = HtmlSanitiser.SanitiseHtml(html, NoCids, blockThirdPartyAssets: false);
-        Assert.Equal("<p>a</p><a href=\"#\">b</a><img src=\"#\">", clean);
+        Assert.Equal("<p>a</p><a href=\"#\">b</a><img src=\"#\"><a href=\"#\">c</a>", clean);
 
         Assert.Equal(html, HtmlSanitiser.SanitiseHtml(html, NoCids, blockThirdPartyAssets: false, allowJavaScript: true));
     }
