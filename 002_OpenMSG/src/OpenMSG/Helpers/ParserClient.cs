@@ -59,7 +59,8 @@ internal partial class ParserClient
 
             // Isolation is the default posture. If the AppContainer
             // profile could not be created (Sid == IntPtr.Zero) we do NOT silently
-            // degrade to an unsandboxed launch. The runtime-failure path below
+            // degrade to an unsandboxed launch: it runs only with the opt-in and is
+            // audited as event 2005. The runtime-failure path below
             // mirrors: a CreateProcess failure under a non-null SID may only fall
             // back to an unsandboxed launch when the user has explicitly opted in
             // via IAppConfig.AllowSandboxEscape. If the opt-in is unset, we
@@ -68,6 +69,12 @@ internal partial class ParserClient
             {
                 throw new SecurityException(
                     "Parser sandbox isolation is mandatory but the AppContainer profile could not be created. The operation was blocked.");
+            }
+            if (_container.Sid == IntPtr.Zero)
+            {
+                _audit.LogWarning(2005,
+                    "Parser AppContainer profile could not be created; the .msg parser ran WITHOUT sandbox isolation. " +
+                    $"User: {Environment.UserName}.");
             }
 
             try
