@@ -1263,12 +1263,13 @@ namespace OpenMSG
         public void DismissProgressDialog(ContentDialog dialog)
         {
             var state = (DialogProgressState)((FrameworkElement)dialog).Tag;
+            // A second call for the same dialog does nothing, so its slot is released only once.
+            if (state.ClosingFromCode) return;
             // The flag must be set before Hide, otherwise the Closing handler cancels this close
             // as well.
             state.ClosingFromCode = true;
             dialog.Hide();
-            // Releases the slot taken in ShowProgressDialogAsync; calling this twice for one
-            // dialog releases twice and lets two dialogs open together.
+            // Releases the slot taken in ShowProgressDialogAsync.
             _dialogSemaphore.Release();
         }
 
@@ -1313,7 +1314,8 @@ namespace OpenMSG
                     _audit.Log(1102, $"Email printed to PDF. User: {Environment.UserName}.");
 
                     // The progress dialog is dismissed on the success path and in the catch, but
-                    // not in the finally, so each path dismisses it exactly once.
+                    // not in the finally; if the reload or opening the PDF then fails, the catch's
+                    // second dismissal does nothing.
                     DismissProgressDialog(progressDialog);
                     // Printing navigated the shared WebView to the print document; the email body
                     // is reloaded so the screen shows the email again.
