@@ -58,7 +58,7 @@ public sealed class EmailPrintDocumentBuilder
         Row(html, "From", sender.Trim());
         if (DateTimeOffset.TryParse(email.SentOnIso, null, DateTimeStyles.RoundtripKind, out var sent))
         {
-            Row(html, "Sent", sent.DateTime.ToString(CultureInfo.CurrentCulture));
+            Row(html, "Sent", sent.LocalDateTime.ToString(CultureInfo.CurrentCulture));
         }
 
         Row(html, "To", string.Join("; ", email.To));

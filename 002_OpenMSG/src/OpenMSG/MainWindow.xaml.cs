@@ -573,7 +573,7 @@ namespace OpenMSG
             // Sent date parsing follows the round-trip format; a missing or malformed value shows
             // "No Sent Date" rather than throwing.
             SentOnText.Text = DateTimeOffset.TryParse(email.SentOnIso, null, DateTimeStyles.RoundtripKind, out var sent)
-                ? sent.DateTime.ToString(CultureInfo.CurrentCulture)
+                ? sent.LocalDateTime.ToString(CultureInfo.CurrentCulture)
                 : "No Sent Date";
             SubjectText.Text = string.IsNullOrEmpty(email.Subject) ? "No Subject" : email.Subject;
             ToText.Text = $"To: {string.Join("; ", email.To)}";

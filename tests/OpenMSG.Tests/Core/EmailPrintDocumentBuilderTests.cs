@@ -13,7 +13,7 @@ public sealed class EmailPrintDocumentBuilderTests
         Subject = "Q1 <results> & more",
         SenderDisplayName = "Alice \"Al\" Example",
         SenderEmail = "alice@example.com",
-        SentOnIso = "2026-01-02T03:04:05.0000000+00:00",
+        SentOnIso = "2026-01-02T03:04:05.0000000+02:00",
         To = ["bob@example.com", "<script>@example.com"],
         Cc = ["carol@example.com"],
     };
@@ -36,7 +36,7 @@ public sealed class EmailPrintDocumentBuilderTests
 
         Assert.Contains("<h1>Q1 &lt;results&gt; &amp; more</h1>", html);
         Assert.Contains("Alice &quot;Al&quot; Example &lt;alice@example.com&gt;", html);
-        Assert.Contains(new DateTime(2026, 1, 2, 3, 4, 5).ToString(System.Globalization.CultureInfo.CurrentCulture), html);
+        Assert.Contains(new DateTime(2026, 1, 2, 1, 4, 5, DateTimeKind.Utc).ToLocalTime().ToString(System.Globalization.CultureInfo.CurrentCulture), html);
         Assert.Contains("bob@example.com; &lt;script&gt;@example.com", html);
         Assert.Contains("<th>Cc</th><td>carol@example.com</td>", html);
         Assert.DoesNotContain("<th>Bcc</th>", html);
