@@ -475,8 +475,7 @@ namespace OpenMSG
             var picker = new FileOpenPicker();
 
             // Get the window handle and pass it to the picker for WinUI 3 compatibility
-            var window = new Microsoft.UI.Xaml.Window(); // this is required by initialize with window
-            var hwnd = WindowNative.GetWindowHandle(window);
+            var hwnd = WindowNative.GetWindowHandle(this);
             WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
 
             picker.SuggestedStartLocation = PickerLocationId.Desktop;
