@@ -102,6 +102,31 @@ public sealed class ParserJobTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_parser.OutDir, image.Groups[1].Value)));
     }
 
+    [Fact]
+    public void Utf7HtmlBody_IsDecoded()
+    {
+        string msg = _parser.WriteMsg("utf7.msg", email => email.BodyHtml = "<p>x</p>");
+        // MsgKit writes the body as UTF-8; it is rewritten in UTF-7 under that codepage (65000).
+        using (var root = OpenMcdf.RootStorage.Open(msg, FileMode.Open))
+        {
+            using (var props = root.OpenStream("__properties_version1.0"))
+            {
+                var bytes = new byte[props.Length];
+                props.ReadExactly(bytes);
+                // PR_INTERNET_CPID (0x3FDE, a long): the value follows the tag and the flags.
+                props.Position = bytes.AsSpan().IndexOf([(byte)0x03, (byte)0x00, (byte)0xDE, (byte)0x3F]) + 8;
+                props.Write(BitConverter.GetBytes(65000));
+            }
+            using var html = root.OpenStream("__substg1.0_10130102");
+            html.SetLength(0);
+            html.Write(System.Text.Encoding.ASCII.GetBytes("<p>Gr+APwA3w-e</p>"));
+        }
+
+        var email = _parser.Parse(msg).Manifest.Email!;
+
+        Assert.Contains("<p>Grüße</p>", File.ReadAllText(email.BodyHtmlPath));
+    }
+
     private string LimitsMessage(Action<Email>? more = null) => _parser.WriteMsg("limits.msg", email =>
     {
         email.Recipients.AddCc("carol@example.com", "Carol");
