@@ -37,7 +37,7 @@ public static class ExtractionEngine
     {
         // With --handle, the stream takes ownership of the inherited handle and closes it when
         // disposed.
-        Stream inputStream = OpenSource(args);
+        using Stream inputStream = OpenSource(args);
 
         // Step 2: validate minimum viable size (a .msg is at least 512 bytes of header).
         if (inputStream.Length < 512)
