@@ -39,13 +39,13 @@ public static class ExtractionEngine
         // disposed.
         using Stream inputStream = OpenSource(args);
 
-        // Step 2: validate minimum viable size (a .msg is at least 512 bytes of header).
+        // Validate minimum viable size (a .msg is at least 512 bytes of header).
         if (inputStream.Length < 512)
         {
             throw new InvalidDataException($"The file appears to be empty or truncated ({inputStream.Length} bytes). A valid .msg file must be at least 512 bytes.");
         }
 
-        // Step 3: validate maximum size BEFORE passing to MsgReader.
+        // Validate maximum size BEFORE passing to MsgReader.
         if (inputStream.Length > args.MaxFileBytes)
         {
             throw new SourceFileTooLargeException(inputStream.Length, args.MaxFileBytes);
@@ -77,7 +77,7 @@ public static class ExtractionEngine
                 continue;
             }
 
-            // #32: cap per-recipient list memory. A single message can claim an unbounded
+            // Cap per-recipient list memory. A single message can claim an unbounded
             // number of recipients; beyond the cap we mark the parse as partial and stop.
             if (emailManifest.To.Count + emailManifest.Cc.Count + emailManifest.Bcc.Count >= args.MaxRecipientCount)
             {
@@ -103,7 +103,7 @@ public static class ExtractionEngine
             }
         }
 
-        // Step 4: S/MIME info from the message's signature properties and signing certificate.
+        // S/MIME info from the message's signature properties and signing certificate.
         if (outlookMessage.SignatureIsValid.HasValue || outlookMessage.SignedCertificate != null)
         {
             emailManifest.SmimeInfo = new SmimeInfo
@@ -222,7 +222,7 @@ public static class ExtractionEngine
 
         foreach (var attachmentObject in outlookMessage.Attachments)
         {
-            // #57: cap attachment count per message. After the cap, remaining attachments are
+            // Cap attachment count per message. After the cap, remaining attachments are
             // listed as blocked but not extracted.
             if (manifest.Attachments.Count >= args.MaxAttachmentCount)
             {
@@ -353,7 +353,7 @@ public static class ExtractionEngine
         Dictionary<string, string> cidToFileMap,
         ExtractionBudget budget)
     {
-        // #30: sanitize user-controlled file names before they ever land in the manifest.
+        // Sanitize user-controlled file names before they ever land in the manifest.
         manifest.FileName = AttachmentSecurity.SanitiseFileName(attachment.FileName);
 
         byte[] data = attachment.Data ?? Array.Empty<byte>();
@@ -438,7 +438,7 @@ public static class ExtractionEngine
     private static string WriteBodyFile(string outputDirectory, string fileName, string content)
     {
         string path = UniquePath(outputDirectory, fileName);
-        // #31: Explicit UTF-8 so non-ASCII content round-trips correctly on every locale.
+        // Explicit UTF-8 so non-ASCII content round-trips correctly on every locale.
         System.IO.File.WriteAllText(path, content, System.Text.Encoding.UTF8);
         return path;
     }
