@@ -45,14 +45,14 @@ public static class HtmlSanitiser
                     var cidPart = match.Groups["cid"].Value;
 
                     // Get the file name for the cid
-                    if (!cidToFileMap.TryGetValue(cidPart, out var fileId))
+                    if (!cidToFileMap.TryGetValue(cidPart, out var filePath))
                     {
                         // Cid couldn't be found
                         return match.Value;
                     }
                     
-                    // Replace with the file id
-                    return "https://msg-assets.local/" + Uri.EscapeDataString(Path.GetFileName(fileId));
+                    // Replace with the file's asset-host URL
+                    return "https://msg-assets.local/" + Uri.EscapeDataString(Path.GetFileName(filePath));
                 });
 
         // Remove the refresh meta tag

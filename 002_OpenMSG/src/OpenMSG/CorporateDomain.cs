@@ -63,9 +63,9 @@ internal static class CorporateDomain
                 using var regKey = joinInfoKey.OpenSubKey(keyName);
                 // A missing key or a non-string value reaches ExtractUpnDomain as null through the
                 // 'as' cast.
-                string? livedomain = StringHelpers.ExtractUpnDomain(regKey?.GetValue("UserEmail") as string);
-                if (!string.IsNullOrEmpty(livedomain))
-                    return livedomain.ToLowerInvariant();
+                string? upnDomain = StringHelpers.ExtractUpnDomain(regKey?.GetValue("UserEmail") as string);
+                if (!string.IsNullOrEmpty(upnDomain))
+                    return upnDomain.ToLowerInvariant();
             }
         }
         catch

@@ -485,13 +485,13 @@ namespace OpenMSG
             picker.FileTypeFilter.Add(".msg");
 
             #pragma warning disable CA1416
-            var cancelledMessage = await picker.PickSingleFileAsync();
+            var pickedFile = await picker.PickSingleFileAsync();
 
-            if (cancelledMessage != null)
+            if (pickedFile != null)
             {
                 ShowEmailView();
                 await ProcessOpenAs(
-                    cancelledMessage.Path
+                    pickedFile.Path
                 );
             }
             #pragma warning restore CA1416
@@ -1421,9 +1421,9 @@ namespace OpenMSG
         }
 
         // ── Rating prompt ─────────────────────────────────────────────
-        private static int ReadIntSetting(LocalSettingsConfigSource us, string key, int defaultValue = 0)
+        private static int ReadIntSetting(LocalSettingsConfigSource settings, string key, int defaultValue = 0)
         {
-            var value = us.Read(key);
+            var value = settings.Read(key);
             return value is int i
                 ? i
                 : value is string s && int.TryParse(s, out var parsed)

@@ -144,7 +144,7 @@ internal partial class ParserClient
         StringBuilder commandLine,
         string workingDirectory,
         IntPtr appContainerSid,
-        SafeFileHandle stdinRead,
+        SafeFileHandle messageHandle,
         SafeFileHandle stdoutWrite,
         SafeFileHandle stderrWrite)
     {
@@ -161,11 +161,11 @@ internal partial class ParserClient
         IntPtr capsPtr = IntPtr.Zero;
         try
         {
-            // Handle whitelist: only the three explicit pipe handles
+            // Handle whitelist: only the message handle and the two pipe write ends
             // (PROC_THREAD_ATTRIBUTE_HANDLE_LIST) are inherited by the child.
             IntPtr[] handles =
             {
-                stdinRead.DangerousGetHandle(),
+                messageHandle.DangerousGetHandle(),
                 stdoutWrite.DangerousGetHandle(),
                 stderrWrite.DangerousGetHandle(),
             };
