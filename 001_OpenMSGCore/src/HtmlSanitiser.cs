@@ -68,21 +68,20 @@ public static class HtmlSanitiser
 
         if (blockThirdPartyAssets)
         {
-            string csp = BlockThirdPartyCsp;
             var headRegex = new Regex(@"<head(\s[^>]*)?>", RegexOptions.IgnoreCase);
             var htmlRegex = new Regex(@"<html(\s[^>]*)?>", RegexOptions.IgnoreCase);
 
             if (headRegex.IsMatch(c))
             {
-                c = headRegex.Replace(c, "<head$1>\n" + csp, 1);
+                c = headRegex.Replace(c, "<head$1>\n" + BlockThirdPartyCsp, 1);
             }
             else if (htmlRegex.IsMatch(c))
             {
-                c = htmlRegex.Replace(c, "<html$1>\n" + csp, 1);
+                c = htmlRegex.Replace(c, "<html$1>\n" + BlockThirdPartyCsp, 1);
             }
             else
             {
-                c = csp + "\n" + c;
+                c = BlockThirdPartyCsp + "\n" + c;
             }
         }
 

@@ -125,7 +125,7 @@ namespace OpenMSG
         {
             // With no expiry date, a generic message without a date is shown instead.
             string message = expiredOn is { } d
-                ? $"Your {14}-day evaluation of OpenMSG ended on {d:d MMMM yyyy}.\n\n" +
+                ? $"Your {EvaluationEnforcer.EvaluationDays}-day evaluation of OpenMSG ended on {d:d MMMM yyyy}.\n\n" +
                   $"OpenMSG opens, searches and prints .msg files without Microsoft Outlook. " +
                   $"To keep using it, email {_config.SupportEmail} to purchase a commercial licence."
                 : $"The evaluation period for this copy of OpenMSG has ended.\n\n" +
