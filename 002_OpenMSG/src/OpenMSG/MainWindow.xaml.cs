@@ -1240,7 +1240,7 @@ namespace OpenMSG
             // DismissProgressDialog.
             dialog.Closing += (s, args) =>
             {
-                var state = (DialogProgressState)((FrameworkElement)s).Tag;
+                var state = (DialogProgressState)s.Tag;
                 if (!state.ClosingFromCode && args.Result == ContentDialogResult.None)
                     args.Cancel = true;
             };
@@ -1261,7 +1261,7 @@ namespace OpenMSG
 
         public void DismissProgressDialog(ContentDialog dialog)
         {
-            var state = (DialogProgressState)((FrameworkElement)dialog).Tag;
+            var state = (DialogProgressState)dialog.Tag;
             // A second call for the same dialog does nothing, so its slot is released only once.
             if (state.ClosingFromCode) return;
             // The flag must be set before Hide, otherwise the Closing handler cancels this close
@@ -1405,10 +1405,9 @@ namespace OpenMSG
             {
                 if (tempFilePath is not null)
                 {
-                    // The staged HTML is deleted only after PrintToPdfAsync has been called by the
-                    // caller? No: this finally runs as soon as navigation completes, before the
-                    // PDF is produced, so the page must already be fully loaded in memory at that
-                    // point.
+                    // This finally runs as soon as navigation completes, before the caller
+                    // produces the PDF, so the page must already be fully loaded in memory when
+                    // the staged HTML is deleted.
                     try { File.Delete(tempFilePath); } catch { }
                 }
             }
@@ -1687,7 +1686,7 @@ namespace OpenMSG
 
                     // Give the WebView exactly the space it needs to avoid the internal fallback scrollbar,
                     // capped at the texture limit.
-                    ((FrameworkElement)sender).Height = Math.Min(maxWebViewHeight, contentHeight + 36);
+                    sender.Height = Math.Min(maxWebViewHeight, contentHeight + 36);
 
                     // MsgWebView_Loaded runs on every NavigationCompleted, including the print
                     // document and the temp-file reloads, so the dark-mode style is injected after
