@@ -65,13 +65,14 @@ internal partial class ParserClient
             // back to an unsandboxed launch when the user has explicitly opted in
             // via IAppConfig.AllowSandboxEscape. If the opt-in is unset, we
             // terminate the operation instead.
-            if (_container.Sid == IntPtr.Zero && !_config.AllowSandboxEscape)
-            {
-                throw new SecurityException(
-                    "Parser sandbox isolation is mandatory but the AppContainer profile could not be created. The operation was blocked.");
-            }
             if (_container.Sid == IntPtr.Zero)
             {
+                if (!_config.AllowSandboxEscape)
+                {
+                    throw new SecurityException(
+                        "Parser sandbox isolation is mandatory but the AppContainer profile could not be created. The operation was blocked.");
+                }
+
                 _audit.LogWarning(2005,
                     "Parser AppContainer profile could not be created; the .msg parser ran WITHOUT sandbox isolation. " +
                     $"User: {Environment.UserName}.");
